@@ -116,7 +116,11 @@ namespace PelneTor
             if (nl < 0) throw new InvalidDataException("Dateiliste ist leer.");
             string sigLine = Encoding.ASCII.GetString(raw, 0, nl).TrimEnd('\r');
             if (!sigLine.StartsWith("sig ")) throw new InvalidDataException("Dateiliste ist nicht signiert.");
-            byte[] sig = Convert.FromBase64String(sigLine.Substring(4).Trim());
+            byte[] sig;
+            // A signature that is not even Base64 is refused like a wrong one, not taken for an
+            // unreachable server.
+            try { sig = Convert.FromBase64String(sigLine.Substring(4).Trim()); }
+            catch (FormatException) { throw new InvalidDataException("Die Signatur der Dateiliste stimmt nicht. Update abgebrochen."); }
             // The body is everything after the first newline. It is verified byte for byte, so any
             // change to it, even to line endings, makes the check fail.
             byte[] body = new byte[raw.Length - nl - 1];
