@@ -294,8 +294,11 @@ namespace PelneTor
                     catch (Exception)
                     {
                         // Three attempts in total, waiting 1.5 s and then 3 s. A checksum mismatch
-                        // is retried like a network error, while a cancel is never retried.
-                        if (attempt >= 3 || Cancel) throw;
+                        // is retried like a network error, while a cancel is never retried: a read
+                        // that the cancel broke off (Mono's GZipStream ends it as short data
+                        // instead of passing the exception on) still ends as a cancel.
+                        if (Cancel) throw new OperationCanceledException();
+                        if (attempt >= 3) throw;
                         Thread.Sleep(1500 * attempt);
                     }
                 }
