@@ -70,7 +70,9 @@ namespace PelneTor.Tests
                 u.Compare();
                 Assert.Single(u.Needed);
                 Program.Auto = true;
-                try { Application.Run(new MainForm(MainForm.Mode.Update, dir, u.BaseUrl, null) { Prepared = u }); }
+                Thread ui = new Thread(() => Application.Run(new MainForm(MainForm.Mode.Update, dir, u.BaseUrl, null) { Prepared = u })) { IsBackground = true };
+                ui.Start();
+                try { Assert.True(ui.Join(60000), "the update window is still open"); }
                 finally { Program.Auto = false; }
 
                 Assert.Equal("new data", File.ReadAllText(Path.Combine(dir, "data.pak")));

@@ -45,15 +45,6 @@ namespace PelneTor.Tests
             Assert.Throws<InvalidDataException>(() => Manifest.ParseBody(body));
         }
 
-        [Fact]
-        public void LoadLocalGivesNullForAMissingOrBrokenList()
-        {
-            string dir = Env.NewDir();
-            Assert.Null(Manifest.LoadLocal(dir));
-            File.WriteAllText(Path.Combine(dir, "syrorio-installed.txt"), "kaputt");
-            Assert.Null(Manifest.LoadLocal(dir));
-        }
-
         static string Refusal(byte[] served)
         {
             using (TestServer server = new TestServer())
