@@ -352,24 +352,31 @@ namespace PelneTor
                 // thread.
                 BeginInvoke((Action)delegate { Done(dir); });
             }
+            // A confirmed close may have disposed the window before the worker gets here; then
+            // BeginInvoke throws InvalidOperationException and there is nothing left to show.
             catch (OperationCanceledException)
             {
                 // der Nutzer hat selbst geschlossen – kein Fehlerdialog
-                BeginInvoke((Action)delegate { busy = false; Close(); });
+                try { BeginInvoke((Action)delegate { busy = false; Close(); }); }
+                catch (InvalidOperationException) { }
             }
             catch (Exception ex)
             {
-                BeginInvoke((Action)delegate
+                try
                 {
-                    busy = false;
-                    status.Text = "Fehler.";
-                    MessageBox.Show(this, "Download fehlgeschlagen:\n" + ex.Message + "\n\nPrüfe deine Internetverbindung und versuche es nochmal.", Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
-                    main.Enabled = true;
-                    main.Text = "NOCHMAL VERSUCHEN";
-                    // The folder and shortcut options are unlocked again only in Install mode,
-                    // since Update mode never shows them.
-                    if (mode == Mode.Install) SetInputs(true);
-                });
+                    BeginInvoke((Action)delegate
+                    {
+                        busy = false;
+                        status.Text = "Fehler.";
+                        MessageBox.Show(this, "Download fehlgeschlagen:\n" + ex.Message + "\n\nPrüfe deine Internetverbindung und versuche es nochmal.", Text, MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        main.Enabled = true;
+                        main.Text = "NOCHMAL VERSUCHEN";
+                        // The folder and shortcut options are unlocked again only in Install mode,
+                        // since Update mode never shows them.
+                        if (mode == Mode.Install) SetInputs(true);
+                    });
+                }
+                catch (InvalidOperationException) { }
             }
         }
 

@@ -81,9 +81,50 @@ namespace PelneTor.Tests
             }
         }
 
-        static int RunLauncher(string dir, string args)
+        [Fact]
+        public void ClosingTheUpdateFormDuringTheDownloadCancelsItQuietly()
         {
-            ProcessStartInfo p = new ProcessStartInfo("mono", "\"" + Path.Combine(dir, "ObvoDex Remastered.exe") + "\" " + args) { UseShellExecute = false, WorkingDirectory = dir };
+            // In a process of its own, as the launcher runs: the test host lives on after an
+            // exception on another thread, the launcher ends with it.
+            Assert.Equal(0, RunMono(Env.Built("PelneTor.Tests.exe"), ""));
+        }
+
+        /// <summary>The case above, run by the test assembly's Main.</summary>
+        internal static void CloseTheUpdateFormDuringTheDownload()
+        {
+            string dir = Env.NewDir();
+            File.WriteAllText(Path.Combine(dir, "data.pak"), "old");
+            using (TestServer server = new TestServer { Stall = new ManualResetEvent(false) })
+            {
+                string installed = Env.Body("1", "", server.Add("data.pak", Env.Bytes("old")));
+                File.WriteAllText(Path.Combine(dir, "syrorio-installed.txt"), installed);
+                byte[] data = new byte[1 << 16];
+                new Random(1).NextBytes(data);
+                Updater u = new Updater(dir, server.BaseUrl) { Remote = Manifest.ParseBody(Env.Body("2", "", server.Add("data.pak", data))) };
+                u.Compare();
+                Program.Auto = true;
+                MainForm form = new MainForm(MainForm.Mode.Update, dir, u.BaseUrl, null) { Prepared = u };
+                Thread ui = new Thread(() => Application.Run(form)) { IsBackground = true };
+                ui.Start();
+                for (int i = 0; i < 100 && server.RequestsFor("files/" + TestServer.Sha(data) + ".gz") == 0; i++) Thread.Sleep(100);
+                // The user closes the window while the file is half loaded and confirms the question.
+                Func<bool> answered = Env.Answer(DialogResult.Yes);
+                form.BeginInvoke((Action)form.Close);
+                Assert.True(answered());
+                Assert.True(ui.Join(10000), "the update window is still open");
+                // The worker notices the cancel only now, with the window gone, and must end quietly.
+                server.Stall.Set();
+                Thread.Sleep(2000);
+
+                Assert.Equal("old", File.ReadAllText(Path.Combine(dir, "data.pak")));
+                Assert.Equal(installed, File.ReadAllText(Path.Combine(dir, "syrorio-installed.txt")));
+                Assert.False(File.Exists(Path.Combine(dir, "game-started.txt")));
+            }
+        }
+
+        static int RunMono(string exe, string args)
+        {
+            ProcessStartInfo p = new ProcessStartInfo("mono", "\"" + exe + "\" " + args) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(exe) };
             p.EnvironmentVariables["MONO_IOMAP"] = "all";
             using (Process proc = Process.Start(p))
             {
@@ -102,11 +143,11 @@ namespace PelneTor.Tests
             File.WriteAllText(Path.Combine(dir, "update-url.txt"), "http://127.0.0.1:" + TestServer.FreePort() + "/");
             File.WriteAllText(Path.Combine(dir, "ObvoDex Remastered.exe.old"), "left by the last self-update");
 
-            Assert.Equal(0, RunLauncher(dir, "/nogame"));
+            Assert.Equal(0, RunMono(Path.Combine(dir, "ObvoDex Remastered.exe"), "/nogame"));
             Assert.False(File.Exists(Path.Combine(dir, "ObvoDex Remastered.exe.old")));
             Assert.False(File.Exists(Path.Combine(dir, "game-started.txt")));
 
-            Assert.Equal(0, RunLauncher(dir, ""));
+            Assert.Equal(0, RunMono(Path.Combine(dir, "ObvoDex Remastered.exe"), ""));
             Assert.Equal("|" + dir + Environment.NewLine, GameStarts(dir));
         }
 

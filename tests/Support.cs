@@ -20,6 +20,8 @@ namespace PelneTor.Tests
         public readonly Dictionary<string, byte[]> Files = new Dictionary<string, byte[]>();
         public readonly Dictionary<string, int> Requests = new Dictionary<string, int>();
         public readonly string BaseUrl;
+        /// <summary>When set, a file's answer stops after its first half until this is set.</summary>
+        public ManualResetEvent Stall;
         readonly HttpListener listener = new HttpListener();
 
         public TestServer()
@@ -54,7 +56,13 @@ namespace PelneTor.Tests
                     Files.TryGetValue(path, out data);
                 }
                 c.Response.StatusCode = data == null ? 404 : 200;
-                if (data != null) c.Response.OutputStream.Write(data, 0, data.Length);
+                if (data != null)
+                {
+                    int half = Stall != null && path.StartsWith("files/") ? data.Length / 2 : data.Length;
+                    c.Response.OutputStream.Write(data, 0, half);
+                    if (half < data.Length) Stall.WaitOne();
+                    c.Response.OutputStream.Write(data, half, data.Length - half);
+                }
                 c.Response.Close();
             }
         }
@@ -93,6 +101,9 @@ namespace PelneTor.Tests
 
     internal static class Env
     {
+        /// <summary>The test assembly as a program: one case in a process of its own.</summary>
+        static void Main() { JobTests.CloseTheUpdateFormDuringTheDownload(); }
+
         public static string NewDir()
         {
             string d = Path.Combine(Path.GetTempPath(), "pelnetor-test-" + Guid.NewGuid().ToString("N"));
