@@ -165,14 +165,13 @@ namespace PelneTor
             r.ReadWriteTimeout = 60000;
             r.UserAgent = "PelneTor";
             // .gz-Dateien werden gepackt geladen und erst beim Lesen entpackt, nicht automatisch dekodieren
-            r.AutomaticDecompression = System.Net.DecompressionMethods.None;
+            r.AutomaticDecompression = DecompressionMethods.None;
             r.Headers["Cache-Control"] = "no-cache";
             return r;
         }
         public static byte[] GetBytes(string url, int timeout)
         {
-            HttpWebResponse resp = (HttpWebResponse)Request(url, timeout).GetResponse();
-            using (resp)
+            using (WebResponse resp = Request(url, timeout).GetResponse())
             using (Stream s = resp.GetResponseStream())
             using (MemoryStream ms = new MemoryStream())
             {
@@ -310,15 +309,13 @@ namespace PelneTor
 
         void DownloadOne(FileEntry f, string tmp, Action<int> onBytes)
         {
-            HttpWebResponse resp = (HttpWebResponse)Net.Request(BaseUrl + "files/" + f.Hash + ".gz", 30000).GetResponse();
-            using (resp)
+            using (WebResponse resp = Net.Request(BaseUrl + "files/" + f.Hash + ".gz", 30000).GetResponse())
             using (Stream net = resp.GetResponseStream())
             using (CountingStream counted = new CountingStream(net, n => { if (Cancel) throw new OperationCanceledException(); onBytes(n); }))
             using (GZipStream gz = new GZipStream(counted, CompressionMode.Decompress))
             using (SHA256 sha = SHA256.Create())
             {
                 long written = 0;
-                string got;
                 using (FileStream fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
                 {
                     byte[] buf = new byte[81920];
@@ -333,7 +330,7 @@ namespace PelneTor
                     }
                 }
                 sha.TransformFinalBlock(new byte[0], 0, 0);
-                got = Hex(sha.Hash);
+                string got = Hex(sha.Hash);
                 if (written != f.Size || got != f.Hash)
                 {
                     File.Delete(tmp);
@@ -708,14 +705,13 @@ namespace PelneTor
         public static void Finish(string dir, bool desktop, bool startMenu)
         {
             string exe = Path.Combine(dir, "ObvoDex Remastered.exe");
-            string icon = exe;
-            if (desktop) CreateShortcut(DesktopLink, exe, dir, icon);
-            if (startMenu) CreateShortcut(StartMenuLink, exe, dir, icon);
+            if (desktop) CreateShortcut(DesktopLink, exe, dir, exe);
+            if (startMenu) CreateShortcut(StartMenuLink, exe, dir, exe);
 
             using (RegistryKey k = Registry.CurrentUser.CreateSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\SyroRio"))
             {
                 k.SetValue("DisplayName", "ObvoDex Remastered");
-                k.SetValue("DisplayIcon", icon);
+                k.SetValue("DisplayIcon", exe);
                 k.SetValue("Publisher", "ObvoDex Remastered");
                 k.SetValue("InstallLocation", dir);
                 k.SetValue("UninstallString", "\"" + exe + "\" /uninstall");

@@ -304,10 +304,9 @@ namespace PelneTor
             // The checkbox values are read on the UI thread before the worker starts, so the
             // thread never touches controls.
             bool wantDesktop = desktop.Checked, wantStart = startMenu.Checked;
-            Updater work = up;
             // It runs as a background thread so that a hung download cannot keep the process alive
             // after the window closes.
-            new Thread(delegate() { Work(work, dir, wantDesktop, wantStart); }) { IsBackground = true }.Start();
+            new Thread(delegate() { Work(up, dir, wantDesktop, wantStart); }) { IsBackground = true }.Start();
         }
 
         private void Work(Updater up, string dir, bool wantDesktop, bool wantStart)
