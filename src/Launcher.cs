@@ -35,17 +35,17 @@ namespace PelneTor
         public static Manifest ParseBody(string body)
         {
             Manifest m = new Manifest { Body = body };
-            bool first = false;
+            bool headerSeen = false;
             foreach (string raw in body.Split('\n'))
             {
                 string line = raw.TrimEnd('\r');
                 if (line.Length == 0) continue;
-                if (!first)
+                if (!headerSeen)
                 {
                     // The first non-empty line must be this header. Blank lines are skipped
                     // everywhere, and unknown keys are ignored.
                     if (line != "SYRORIO-MANIFEST 1") throw new InvalidDataException("Unbekanntes Format der Dateiliste.");
-                    first = true; continue;
+                    headerSeen = true; continue;
                 }
                 if (line.StartsWith("version ")) { m.Version = line.Substring(8).Trim(); continue; }
                 if (line.StartsWith("host_ip ")) { m.HostIp = line.Substring(8).Trim(); continue; }
@@ -77,7 +77,7 @@ namespace PelneTor
             }
             // An empty or all-blank body never sets the header flag, so it fails here just like a
             // list without a version.
-            if (!first || m.Version.Length == 0) throw new InvalidDataException("Dateiliste ohne Version.");
+            if (!headerSeen || m.Version.Length == 0) throw new InvalidDataException("Dateiliste ohne Version.");
             return m;
         }
 
@@ -383,12 +383,12 @@ namespace PelneTor
             if (!File.Exists(p)) return;
             try
             {
-                string j = File.ReadAllText(p);
+                string json = File.ReadAllText(p);
                 // Every "host_ip" string value in the file gets the list's address, and the file
                 // is rewritten only when the text actually changed. Errors are ignored, leaving
                 // the config as it was.
-                string h = Regex.Replace(j, "(\"host_ip\"\\s*:\\s*\")[^\"]*(\")", "${1}" + Remote.HostIp + "${2}");
-                if (h != j) File.WriteAllText(p, h, new UTF8Encoding(false));
+                string updated = Regex.Replace(json, "(\"host_ip\"\\s*:\\s*\")[^\"]*(\")", "${1}" + Remote.HostIp + "${2}");
+                if (updated != json) File.WriteAllText(p, updated, new UTF8Encoding(false));
             }
             catch { }
         }

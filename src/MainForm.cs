@@ -191,13 +191,13 @@ namespace PelneTor
         {
             Graphics g = e.Graphics;
             using (Pen border = new Pen(Theme.Line)) g.DrawRectangle(border, 0, 0, ClientSize.Width - 1, ClientSize.Height - 1);
-            using (SolidBrush card = new SolidBrush(Theme.Card)) g.FillRectangle(card, this.card);
+            using (SolidBrush cardFill = new SolidBrush(Theme.Card)) g.FillRectangle(cardFill, card);
             // Orange Eckmarken um die Karte
             using (SolidBrush o = new SolidBrush(Theme.Orange))
             {
                 // The corner marks sit 4 px outside the card, in the 10 px margin, each 16 px long
                 // and 2 px thick.
-                Rectangle r = Rectangle.Inflate(this.card, 4, 4);
+                Rectangle r = Rectangle.Inflate(card, 4, 4);
                 int s = 16, t = 2;
                 g.FillRectangle(o, r.Left, r.Top, s, t);
                 g.FillRectangle(o, r.Left, r.Top, t, s);
@@ -222,11 +222,11 @@ namespace PelneTor
             {
                 Manifest local = Manifest.LoadLocal(selfDir);
                 Manifest remote = PreparedRemote();
-                string nv = remote != null ? remote.DisplayVersion : "?";
+                string newVersion = remote != null ? remote.DisplayVersion : "?";
                 string stamp = remote != null ? remote.ReleaseStamp : "";
                 // Without a prepared manifest the version shows as "?"; the date and installed
                 // version appear only when they are known.
-                info.Text = "Version " + nv + (stamp.Length > 0 ? " vom " + stamp : "") + " ist da" + (local != null ? " (installiert: " + local.DisplayVersion + ")" : "") + ". Nach dem Update startet das Spiel.";
+                info.Text = "Version " + newVersion + (stamp.Length > 0 ? " vom " + stamp : "") + " ist da" + (local != null ? " (installiert: " + local.DisplayVersion + ")" : "") + ". Nach dem Update startet das Spiel.";
                 notes.Text = remote != null ? remote.ReleaseNotes : "";
             }
         }
